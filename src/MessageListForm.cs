@@ -394,11 +394,13 @@ namespace JalnoVan
                     {
                         if (e.Error != null)
                         {
-                            throw new Exception("图片加载失败:" + e.Error.Message);
+                            //图片加载失败，画首字母头像
+                            DrawDefault(p.CreateGraphics(), item.Name, size);
                         }
                         else if (e.Cancelled)
                         {
-                            throw new Exception("图片取消加载");
+                            //图片取消加载，同样画首字母头像
+                            DrawDefault(p.CreateGraphics(), item.Name, size);
                         }
                         else
                         {

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -88,6 +89,42 @@ namespace JalnoVan.Tests
                 Console.SetError(standardError);
             }
             Assert.Contains("im站点地址origin参数为空", error.ToString());
+        }
+
+        [Fact]
+        public void HttpAvatarThatFailsToLoad_ShowsInitial()
+        {
+            // 本机 1 号端口没有服务在听：下载失败
+            var json = Conversations(1000).Replace("\"avatar\":\"\"", "\"avatar\":\"http://127.0.0.1:1/a.png\"");
+            using (var form = new MessageListForm())
+            {
+                form.LoadJsonData(json, new SocketConnectInfo());
+                form.Show();
+                var avatar = Row(form, 2).Controls.OfType<Panel>().First();
+
+                // 头像底色上出现白色的首字母
+                var whitePixels = 0;
+                for (var i = 0; i < 100 && whitePixels == 0; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(50);
+                    using (var shot = new Bitmap(avatar.Width, avatar.Height))
+                    {
+                        using (var g = Graphics.FromImage(shot))
+                        {
+                            g.CopyFromScreen(avatar.PointToScreen(Point.Empty), Point.Empty, avatar.Size);
+                        }
+                        for (var x = 0; x < shot.Width; x++)
+                        {
+                            for (var y = 0; y < shot.Height; y++)
+                            {
+                                whitePixels += shot.GetPixel(x, y).ToArgb() == Color.White.ToArgb() ? 1 : 0;
+                            }
+                        }
+                    }
+                }
+                Assert.NotEqual(0, whitePixels);
+            }
         }
 
         [Fact]
