@@ -103,8 +103,8 @@ namespace JalnoVan.Tests
                 var avatar = Row(form, 2).Controls.OfType<Panel>().First();
 
                 // 头像底色上出现白色的首字母
-                var whitePixels = 0;
-                for (var i = 0; i < 100 && whitePixels == 0; i++)
+                var initialShown = false;
+                for (var i = 0; i < 100 && !initialShown; i++)
                 {
                     Application.DoEvents();
                     Thread.Sleep(50);
@@ -114,16 +114,11 @@ namespace JalnoVan.Tests
                         {
                             g.CopyFromScreen(avatar.PointToScreen(Point.Empty), Point.Empty, avatar.Size);
                         }
-                        for (var x = 0; x < shot.Width; x++)
-                        {
-                            for (var y = 0; y < shot.Height; y++)
-                            {
-                                whitePixels += shot.GetPixel(x, y).ToArgb() == Color.White.ToArgb() ? 1 : 0;
-                            }
-                        }
+                        initialShown = Enumerable.Range(0, shot.Width * shot.Height)
+                            .Any(n => shot.GetPixel(n % shot.Width, n / shot.Width).ToArgb() == Color.White.ToArgb());
                     }
                 }
-                Assert.NotEqual(0, whitePixels);
+                Assert.True(initialShown);
             }
         }
 
