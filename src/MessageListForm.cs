@@ -133,9 +133,9 @@ namespace JalnoVan
             this.xid = _c.ToInt(jObj.Value<string>("xpartsId"));
 
             string appcode = _c.IfNull(jObj.Value<string>("appcode"));
-            string nippname = _c.IfNull(jObj.Value<string>("appname"));
+            string appname = _c.IfNull(jObj.Value<string>("appname"));
             socket.AppCode = appcode;
-            socket.AppName = nippname;
+            socket.AppName = appname;
             socket.DCSUserId = dcsUserid;
 
             JArray list = jObj["list"] as JArray;
@@ -146,7 +146,7 @@ namespace JalnoVan
 
             messageItems.Clear();
 
-            var ii = 0;
+            var itemCount = 0;
             foreach (var item in list)
             {
                 var time = _c.ToLong(item.Value<string>("time"));
@@ -162,12 +162,12 @@ namespace JalnoVan
                     continue;
                 }
 
-                if (ii >= 5)
+                if (itemCount >= 5)
                 {
                     break;
                 }
 
-                ii++;
+                itemCount++;
 
                 messageItems.Add(new MessageItem
                 {
@@ -183,7 +183,7 @@ namespace JalnoVan
 
             if (messageItems.Count > 0)
             {
-                RestFormSize();
+                ResetFormSize();
                 //这里一定要加，因为窗体调整大小导致窗体位置变了
                 SetPosition();
 
@@ -198,7 +198,7 @@ namespace JalnoVan
         }
 
         //调整窗体大小
-        private void RestFormSize()
+        private void ResetFormSize()
         {
             frmHeight = messageItems.Count * (50) + 5 + 1 + 20 + 5;
             this.Size = new Size(frmWidth, frmHeight);
@@ -468,7 +468,7 @@ namespace JalnoVan
                 this.MessageItemsChangeEvent(this, new System.EventArgs());
             }
             
-            RestFormSize();
+            ResetFormSize();
             //这里一定要加，因为窗体调整大小导致窗体位置变了
             SetPosition();
 
@@ -508,7 +508,7 @@ namespace JalnoVan
                 //启动IM
                 string regPath = @"SOFTWARE\belremexIM";
                 string regKeyName = "ExecutablePath";
-                string imPatch = "";
+                string imPath = "";
 
                 //读取注册表中的值
                 try
@@ -521,7 +521,7 @@ namespace JalnoVan
                             object value = key.GetValue(regKeyName);
                             if (value != null)
                             {
-                                imPatch = value.ToString();
+                                imPath = value.ToString();
                             }
                         }
                     }
@@ -531,10 +531,10 @@ namespace JalnoVan
                     JLogger.Current.Error("读取注册表失败: " + ex.Message);
                 }
 
-                if (string.IsNullOrEmpty(imPatch))
+                if (string.IsNullOrEmpty(imPath))
                 {
-                    var ggConfigWebUrl = ConfigurationManager.AppSettings["use.downLink"] ?? "https://login.vendor.example/Logins/Login";
-                    System.Diagnostics.Process.Start(ggConfigWebUrl);
+                    var downLinkUrl = ConfigurationManager.AppSettings["use.downLink"] ?? "https://login.vendor.example/Logins/Login";
+                    System.Diagnostics.Process.Start(downLinkUrl);
                 }
                 else
                 {
@@ -552,7 +552,7 @@ namespace JalnoVan
                             + "&pwdiseasy=0&isloginim=1&isNotCheckPwd=0&sendToImId=" + HttpUtility.UrlEncode(item.UID);
                         this.BeginInvoke(new Action(() =>
                         {
-                           Client.BELROBEX.FrmHelper.StartProgram(imPatch, ". url=" + url);
+                           Client.BELROBEX.FrmHelper.StartProgram(imPath, ". url=" + url);
                         }));
                     }
                     catch (Exception ex)
