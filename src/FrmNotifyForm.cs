@@ -74,8 +74,7 @@ namespace JalnoVan
 
             this.InitializeComponent();
             this.label1.Font = new Font(label1.Font.Name, 9, FontStyle.Bold);
-            var scr = Screen.FromControl(this);
-            var rect = scr.WorkingArea;
+            var rect = Screen.FromControl(this).WorkingArea;
             var iWidth = rect.Width / 7;
             var iHeight = rect.Height / 5;
             this.ClientSize = new Size(iWidth, iHeight);//设置窗体大小

@@ -157,7 +157,7 @@ namespace JalnoVan
                     continue;
                 }
 
-                if (msgCancelTime.ContainsKey(uid) && msgCancelTime[uid] >= _c.ToLong(item.Value<string>("time")))
+                if (msgCancelTime.ContainsKey(uid) && msgCancelTime[uid] >= time)
                 {
                     continue;
                 }
@@ -176,7 +176,7 @@ namespace JalnoVan
                     LastMessage = _c.IfNull(item.Value<string>("msgcontent")),
                     AvatarUrl = _c.IfNull(item.Value<string>("avatar")),
                     Info = Newtonsoft.Json.JsonConvert.SerializeObject(item["info"]),
-                    Time = _c.ToLong(item.Value<string>("time")),
+                    Time = time,
                     UID = uid
                 });
             }
@@ -424,14 +424,12 @@ namespace JalnoVan
                 }
                 catch (Exception)
                 {
-                    var g = p.CreateGraphics();
-                    DrawDefault(g, item.Name, size);
+                    DrawDefault(p.CreateGraphics(), item.Name, size);
                 }
             }
             else
             {
-                var g = p.CreateGraphics();
-                DrawDefault(g, item.Name, size);
+                DrawDefault(p.CreateGraphics(), item.Name, size);
             }
 
         }
@@ -557,7 +555,7 @@ namespace JalnoVan
                     }
                     catch (Exception ex)
                     {
-                        JLogger.Current.Error("[启动im]异常:" + ex.Message.ToString(), "openPrinterMenuItem_Click", ex);
+                        JLogger.Current.Error("[启动im]异常:" + ex.Message, "openPrinterMenuItem_Click", ex);
                     }
                 }
             }
