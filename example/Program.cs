@@ -34,10 +34,9 @@ namespace JalnoVan.Example
                 string line;
                 while ((line = Console.ReadLine()) != null)
                 {
-                    var json = line;
                     listForm.Invoke(new Action(() =>
                     {
-                        listForm.LoadJsonData(json, socketInfo);
+                        listForm.LoadJsonData(line, socketInfo);
                         listForm.Show();
                         Console.WriteLine("AppCode: " + socketInfo.AppCode + " AppName: " + socketInfo.AppName + " DCSUserId: " + socketInfo.DCSUserId);
                     }));
