@@ -392,14 +392,9 @@ namespace JalnoVan
                     var loader = new AsyncImageLoader(null);
                     loader.LoadCompleted += (s, e) =>
                     {
-                        if (e.Error != null)
+                        if (e.Error != null || e.Cancelled)
                         {
-                            //图片加载失败，画首字母头像
-                            DrawDefault(p.CreateGraphics(), item.Name, size);
-                        }
-                        else if (e.Cancelled)
-                        {
-                            //图片取消加载，同样画首字母头像
+                            //图片加载失败或取消加载，画首字母头像
                             DrawDefault(p.CreateGraphics(), item.Name, size);
                         }
                         else
